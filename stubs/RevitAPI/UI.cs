@@ -2,6 +2,7 @@
 using Autodesk.Revit.DB;
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Windows.Media;
 
 namespace Autodesk.Revit.Attributes
@@ -79,9 +80,10 @@ namespace Autodesk.Revit.UI
             }
         }
 
+        //A deleted view is closed
         public IList<UIView> GetOpenUIViews()
         {
-            return openViews;
+            return openViews.Where(v => Document.GetElement(v.ViewId) != null).ToList();
         }
     }
 
