@@ -306,6 +306,12 @@ namespace TalbeVio
 
                     }
 
+                    //Multi-lens views take their lenses' names, the camera's own name was deleted first
+                    if (isFOVMultiLayer)
+                    {
+                        elementsName.RemoveAt(0);
+                    }
+
                     //First make sure do not exist the same elements created by Add-in
                     DeleteElemets(doc, elementsName);
 
