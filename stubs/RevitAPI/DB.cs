@@ -72,8 +72,13 @@ namespace Autodesk.Revit.DB
 
         internal T Add<T>(T element, long id = 0) where T : Element
         {
-            lastId = Math.Max(lastId, id == 0 ? lastId + 1 : id);
-            element.Id = new ElementId(id == 0 ? lastId : id);
+            //A new element takes the next free id
+            if (id == 0)
+            {
+                id = lastId + 1;
+            }
+            lastId = Math.Max(lastId, id);
+            element.Id = new ElementId(id);
             element.Document = this;
             elements.Add(element.Id, element);
             return element;
