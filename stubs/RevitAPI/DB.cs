@@ -403,6 +403,7 @@ namespace Autodesk.Revit.DB
         public double X { get; }
         public double Y { get; }
         public double Z { get; }
+        public static XYZ BasisZ { get; } = new XYZ(0, 0, 1);
 
         public XYZ CrossProduct(XYZ source)
         {

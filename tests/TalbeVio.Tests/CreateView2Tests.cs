@@ -64,7 +64,7 @@ namespace TalbeVio.Tests
             ViewOrientation3D orientation = view.GetOrientation();
             AssertXYZ(10, 5, 3, orientation.EyePosition);
             AssertXYZ(1, 0, 0, orientation.ForwardDirection);
-            AssertXYZ(0, -3 / Math.Sqrt(34), 5 / Math.Sqrt(34), orientation.UpDirection);
+            AssertXYZ(0, 0, 1, orientation.UpDirection);
             double x = 0.1 * Math.Tan(1.5708 / 2), y = x * 1080 / 1920;
             AssertXYZ(-x, -y, 0, view.CropBox.Min);
             AssertXYZ(x, y, 0, view.CropBox.Max);
@@ -91,6 +91,7 @@ namespace TalbeVio.Tests
             for (int i = 0; i < 4; i++)
             {
                 AssertXYZ(eyes[i][0], eyes[i][1], 3, views[i].GetOrientation().EyePosition);
+                AssertXYZ(0, 0, 1, views[i].GetOrientation().UpDirection);
                 Assert.Equal(new[] { new ElementId(lenses[i]) }, views[i].HiddenElementIds);
                 Assert.Equal(0.1 * Math.Tan(1.0472 / 2), views[i].CropBox.Max.X, 6);
             }

@@ -225,7 +225,7 @@ namespace TalbeVio
 
                                                             XYZ eyePosition = new XYZ(originSphere.X, originSphere.Y, originSphere.Z);
                                                             XYZ forwardDirection = directionCylinder;
-                                                            XYZ upDirection = (forwardDirection.CrossProduct(eyePosition)).Normalize();
+                                                            XYZ upDirection = (forwardDirection.CrossProduct(XYZ.BasisZ).CrossProduct(forwardDirection)).Normalize();
 
                                                             if (i == 1)
                                                             {
@@ -276,7 +276,7 @@ namespace TalbeVio
 
                                                     XYZ eyePosition = new XYZ(originSphere.X, originSphere.Y, originSphere.Z);
                                                     XYZ forwardDirection = directionCylinder;
-                                                    XYZ upDirection = (forwardDirection.CrossProduct(eyePosition)).Normalize();
+                                                    XYZ upDirection = (forwardDirection.CrossProduct(XYZ.BasisZ).CrossProduct(forwardDirection)).Normalize();
 
                                                     tx.Commit();
 
