@@ -65,8 +65,13 @@ namespace Autodesk.Revit.DB
             return element;
         }
 
+        //The active view can't be deleted
         public ICollection<ElementId> Delete(ElementId id)
         {
+            if (ActiveView != null && ActiveView.Id.Equals(id))
+            {
+                throw new ArgumentException("The active view can't be deleted.");
+            }
             return elements.Remove(id) ? new List<ElementId> { id } : new List<ElementId>();
         }
 
@@ -124,8 +129,28 @@ namespace Autodesk.Revit.DB
 
     public class Element
     {
+        private string name;
+
         public ElementId Id { get; internal set; }
-        public string Name { get; set; }
+
+        //A view's name is unique among the document's views, without the characters Revit forbids
+        public string Name
+        {
+            get
+            {
+                return name;
+            }
+            set
+            {
+                if (this is View && Document != null && (value.IndexOfAny(@"\:{}[]|;<>?`~".ToCharArray()) >= 0
+                    || Document.Elements.Any(e => e is View && e != this && e.Name == value)))
+                {
+                    throw new ArgumentException("The view name " + value + " is in use or has a forbidden character.");
+                }
+                name = value;
+            }
+        }
+
         public Document Document { get; internal set; }
         public Location Location { get; set; }
         internal Dictionary<string, Parameter> Parameters { get; } = new Dictionary<string, Parameter>();

@@ -73,7 +73,9 @@ namespace TalbeVio.Tests
             Assert.Equal(new[] { new ElementId(13) }, view.HiddenElementIds);
             Assert.Same(view, application.ActiveUIDocument.ActiveView);
 
-            //A second run replaces the view
+            //A second run can't delete the view while it is active, and says so; once another view is active it replaces it
+            Assert.Equal("The active view can't be deleted.", Assert.Throws<ArgumentException>(() => Execute("10")).Message);
+            application.ActiveUIDocument.ActiveView = (View)application.ActiveUIDocument.Document.GetElement(new ElementId(2));
             Assert.Equal(Result.Succeeded, Execute("10"));
             Assert.Single(new FilteredElementCollector(application.ActiveUIDocument.Document).OfClass(typeof(View)), e => e.Name == "C01_Lobby");
         }
@@ -95,6 +97,10 @@ namespace TalbeVio.Tests
                 Assert.Equal(new[] { new ElementId(lenses[i]) }, views[i].HiddenElementIds);
                 Assert.Equal(0.1 * Math.Tan(1.0472 / 2), views[i].CropBox.Max.X, 6);
             }
+
+            //A second run fails while one of the views is active
+            Assert.Equal(Result.Failed, Execute("20"));
+            Assert.Equal("The active view can't be deleted.", message);
         }
 
         [Theory]
@@ -117,6 +123,15 @@ namespace TalbeVio.Tests
             Assert.Equal(Result.Succeeded, Run("Camera.xml", "Number Data", numberData, "Camera Data", cameraData));
 
             Assert.Equal(name, Assert.Single(OpenedViews()).Name);
+        }
+
+        [Fact]
+        public void ViewNameRevitRefusesFailsWithItsReason()
+        {
+            Assert.Equal(Result.Failed, Run("Camera.xml", "Camera Data", "Lobby: North"));
+
+            Assert.Equal("The view name C01_Lobby: North is in use or has a forbidden character.", message);
+            Assert.Empty(OpenedViews());
         }
 
         [Theory]

@@ -365,7 +365,7 @@ namespace TalbeVio
             }
             catch(Exception ex)
             {
-
+                throw;
             }
         }
 
@@ -392,7 +392,7 @@ namespace TalbeVio
             }
             catch (Exception ex)
             {
-
+                throw;
             }
         }
 
@@ -481,7 +481,7 @@ namespace TalbeVio
             }
             catch(Exception ex)
             {
-
+                throw;
             }
             return createdViews;
         }
