@@ -129,28 +129,8 @@ namespace Autodesk.Revit.DB
 
     public class Element
     {
-        private string name;
-
         public ElementId Id { get; internal set; }
-
-        //A view's name is unique among the document's views, without the characters Revit forbids
-        public string Name
-        {
-            get
-            {
-                return name;
-            }
-            set
-            {
-                if (this is View && Document != null && (value.IndexOfAny(@"\:{}[]|;<>?`~".ToCharArray()) >= 0
-                    || Document.Elements.Any(e => e is View && e != this && e.Name == value)))
-                {
-                    throw new ArgumentException("The view name " + value + " is in use or has a forbidden character.");
-                }
-                name = value;
-            }
-        }
-
+        public virtual string Name { get; set; }
         public Document Document { get; internal set; }
         public Location Location { get; set; }
         internal Dictionary<string, Parameter> Parameters { get; } = new Dictionary<string, Parameter>();
@@ -222,6 +202,24 @@ namespace Autodesk.Revit.DB
         {
             Parameters[BuiltInParameter.VIS_GRAPHICS_WALLS.ToString()] = new Parameter { Value = "1" };
             Parameters[BuiltInParameter.FAMILY_CONTENT_SYMBOL_VISIBILITY_PARAM.ToString()] = new Parameter { Value = "0" };
+        }
+
+        //A view's name is unique among the document's views, without the characters Revit forbids
+        public override string Name
+        {
+            get
+            {
+                return base.Name;
+            }
+            set
+            {
+                if (Document != null && (value.IndexOfAny(@"\:{}[]|;<>?`~".ToCharArray()) >= 0
+                    || new FilteredElementCollector(Document).OfClass(typeof(View)).Any(e => e != this && e.Name == value)))
+                {
+                    throw new ArgumentException("The view name " + value + " is in use or has a forbidden character.");
+                }
+                base.Name = value;
+            }
         }
     }
 
