@@ -195,12 +195,12 @@ namespace TalbeVio
                                                 }
 
                                                 double horizontalResolutionApply = horizontalResolution;
-                                                double vertialResolutionApply = verticalResolution;
+                                                double verticalResolutionApply = verticalResolution;
 
                                                 if (isUprightFamily && isUprightEnabled)
                                                 {
                                                     horizontalResolutionApply = verticalResolution;
-                                                    vertialResolutionApply = horizontalResolution;
+                                                    verticalResolutionApply = horizontalResolution;
                                                 }
 
                                                 Parameter fovParam = selElement.LookupParameter("FOV Actual Horizontal Angle");
@@ -235,7 +235,7 @@ namespace TalbeVio
                                                                     viewFamilyId = viewFamilyType.Id,
                                                                     elementId = selFamInstanceId3,
                                                                     horizontalResolution = horizontalResolutionApply,
-                                                                    verticalResolution = vertialResolutionApply,
+                                                                    verticalResolution = verticalResolutionApply,
                                                                     horizontalFOVangle = FOVActualHorizontal,
                                                                     eyePosition = eyePosition,
                                                                     forwardDirection = forwardDirection,
@@ -286,7 +286,7 @@ namespace TalbeVio
                                                         viewFamilyId = viewFamilyType.Id,
                                                         elementId = selFamInstanceId3,
                                                         horizontalResolution = horizontalResolutionApply,
-                                                        verticalResolution = vertialResolutionApply,
+                                                        verticalResolution = verticalResolutionApply,
                                                         horizontalFOVangle = FOVActualHorizontal,
                                                         eyePosition = eyePosition,
                                                         forwardDirection = forwardDirection,
@@ -313,7 +313,7 @@ namespace TalbeVio
                     }
 
                     //First make sure do not exist the same elements created by Add-in
-                    DeleteElemets(doc, elementsName);
+                    DeleteElements(doc, elementsName);
 
                     //Create 3D Cameras
                     List<View3D> _3DViewElement = CreateIxdalin3DViews(doc, _3DViewElements, elementsName);
@@ -369,7 +369,7 @@ namespace TalbeVio
             }
         }
 
-        public void DeleteElemets(Document doc, List<string> elements)
+        public void DeleteElements(Document doc, List<string> elements)
         {
             try
             {
