@@ -98,7 +98,7 @@ namespace TalbeVio
 
             List<String> elementsName = new List<string>();
             List<_3DViewElement> _3DViewElements = new List<_3DViewElement>();
-            bool isFOVMultiLayer = false;
+            bool isMultiLensCamera = false;
             List<int> orderViews = new List<int> { 1, 3, 2, 0 };
 
             if (!string.IsNullOrEmpty(numberData) && !string.IsNullOrEmpty(cData))
@@ -263,7 +263,7 @@ namespace TalbeVio
                                                                 string camName = numberData + "_" + cData + "_" + fovName;
 
                                                                 elementsName.Add(camName);
-                                                                isFOVMultiLayer = true;
+                                                                isMultiLensCamera = true;
                                                             }
                                                         }
                                                     }
@@ -307,7 +307,7 @@ namespace TalbeVio
                     }
 
                     //Multi-lens views take their lenses' names, the camera's own name was deleted first
-                    if (isFOVMultiLayer)
+                    if (isMultiLensCamera)
                     {
                         elementsName.RemoveAt(0);
                     }
@@ -316,16 +316,16 @@ namespace TalbeVio
                     DeleteElements(doc, elementsName);
 
                     //Create 3D Cameras
-                    List<View3D> _3DViewElement = CreateIxdalin3DViews(doc, _3DViewElements, elementsName);
+                    List<View3D> createdViews = CreateIxdalin3DViews(doc, _3DViewElements, elementsName);
 
                     //Set visible all views
-                    if (isFOVMultiLayer)
+                    if (isMultiLensCamera)
                     {
-                        PresentViews(uidoc, doc, ReOrderViews(_3DViewElement, orderViews));
+                        PresentViews(uidoc, doc, ReOrderViews(createdViews, orderViews));
                     }
                     else
                     {
-                        PresentViews(uidoc, doc, _3DViewElement);
+                        PresentViews(uidoc, doc, createdViews);
                     }
                 }
 
