@@ -156,7 +156,6 @@ namespace Autodesk.Revit.DB
 
     public class Parameter
     {
-        public ElementId Id { get; } = new ElementId(-1);
         internal string Value { get; set; }
 
         public double AsDouble()
@@ -406,11 +405,6 @@ namespace Autodesk.Revit.DB
         public static Line CreateBound(XYZ start, XYZ end)
         {
             return new Line(start, end);
-        }
-
-        public XYZ GetEndPoint(int index)
-        {
-            return endPoints[index];
         }
     }
 

@@ -137,7 +137,6 @@ namespace TalbeVio
                         if (level_0element is FamilyInstance)
                         {
                             FamilyInstance fm = doc.GetElement(level_0elementId) as FamilyInstance;
-                            ElementId selFamInstanceId2 = fm.Id;
                             ICollection<ElementId> subComponent2Ids = fm.GetSubComponentIds();
                             int level_1 = 0;
                             foreach (ElementId level_1elementId in subComponent2Ids)
@@ -154,7 +153,6 @@ namespace TalbeVio
                                     {
                                         LocationPoint lp = fm3.Location as LocationPoint;
                                         ElementId selFamInstanceId3 = fm3.Id;
-                                        Element selFamInstance3 = doc.GetElement(selFamInstanceId3);
                                         if (lp != null)
                                         {
                                             using (Transaction tx = new Transaction(doc, "Create 3D view"))
@@ -163,17 +161,16 @@ namespace TalbeVio
 
                                                 XYZ originSphere = lp.Point;
                                                 XYZ directionCylinder = new XYZ(0, 0, 0);
-                                                XYZ originCylinder = new XYZ(0, 0, 0);
                                                 Options opt = new Options();
                                                 opt.ComputeReferences = true;
                                                 opt.IncludeNonVisibleObjects = true;
                                                 // Retrieve elements based on the current document's active view
-                                                if (selFamInstance3.Document.ActiveView != null)
-                                                    opt.View = selFamInstance3.Document.ActiveView;
+                                                if (fm3.Document.ActiveView != null)
+                                                    opt.View = fm3.Document.ActiveView;
                                                 else
                                                     opt.DetailLevel = ViewDetailLevel.Medium;
 
-                                                GeometryElement geom = selFamInstance3.get_Geometry(opt);
+                                                GeometryElement geom = fm3.get_Geometry(opt);
 
                                                 //Get the direction cylinder
                                                 foreach (GeometryObject obj in geom)
@@ -187,7 +184,6 @@ namespace TalbeVio
                                                             Line l = gob as Line;
                                                             if (l != null)
                                                             {
-                                                                originCylinder = l.GetEndPoint(1);
                                                                 directionCylinder = l.Direction;
                                                             }
                                                         }
@@ -272,7 +268,6 @@ namespace TalbeVio
                                                 else
                                                 {
                                                     double FOVActualHorizontal = fovParam.AsDouble();
-                                                    string parameterId = fovParam.Id.ToString();
 
                                                     XYZ eyePosition = new XYZ(originSphere.X, originSphere.Y, originSphere.Z);
                                                     XYZ forwardDirection = directionCylinder;
